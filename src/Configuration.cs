@@ -159,12 +159,12 @@ namespace DiagnosticTool
         }
 
         /// <summary>
-        /// Keeps the entries for this installer type plus the Common and Ignore ones. Variables are
+        /// Keeps the entries for this installer type plus the All and Ignore ones. Variables are
         /// expanded before linking because parents are matched on the final paths.
         /// </summary>
         void FilterConfiguration(EntryAction entryAction)
         {
-            InstalledItems = InstalledItems.Where(item => item.Action == entryAction || item.Action == EntryAction.Common || item.Action == EntryAction.Ignore).ToArray();
+            InstalledItems = InstalledItems.Where(item => item.Action == entryAction || item.Action == EntryAction.All || item.Action == EntryAction.Ignore).ToArray();
             Expand(InstalledItems);
             MakeLinkedList(InstalledItems);
         }
