@@ -97,6 +97,7 @@ namespace DiagnosticTool
             conn.CheckAdmin();
             conn.CheckIte();
             conn.CheckUpgrade();
+            conn.CheckJavaBridgeConnection();
             worker.ReportProgress(50);
 
             var upg = new Upgrade(logger);
@@ -216,6 +217,12 @@ namespace DiagnosticTool
 
         void buttonSaveConfig_Click(object sender, RoutedEventArgs eventArgs)
         {
+            using (new WaitCursor())
+            {
+                var config = new Configuration();
+                config.Load();
+                new Updater().UpdateConfiguration(config);
+            }
         }
 
         void ButtonRestartJava_OnClick(object sender, RoutedEventArgs e)
