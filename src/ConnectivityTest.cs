@@ -12,7 +12,7 @@ namespace DiagnosticTool
     {
         #region Fields
 
-        private const string UpgradeUrl = "http://upgrade.service.example/";
+        internal const string UpgradeUrl = "http://upgrade.service.example/";
         private const string AdminUrl = "http://admin.service.example/?action=getagentconfig";
         /// <summary>
         /// Placeholder value only; the constructor always replaces it through CheckIteUrl with the

@@ -49,8 +49,8 @@ namespace DiagnosticTool
                     _logger.AddInfo(name + ": " + (key == null ? null : key.GetValue(name)));
                 }
             }
-            // The default proxy is shown for one of the endpoints that the connectivity tests probe.
-            var uri = new Uri("http://upgrade.service.example/");
+            // The default proxy is shown for the upgrade endpoint that the connectivity tests probe.
+            var uri = new Uri(ConnectivityTest.UpgradeUrl);
             var proxy = WebRequest.DefaultWebProxy;
             _logger.AddInfo("Default proxy: " + (proxy == null || proxy.IsBypassed(uri) ? "none" : proxy.GetProxy(uri).ToString()));
         }
