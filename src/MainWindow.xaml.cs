@@ -45,6 +45,10 @@ namespace DiagnosticTool
             ButtonsStackPanel.IsEnabled = true;
             ButtonsStackPanel2.IsEnabled = true;
             ProgressBar.Visibility = Visibility.Hidden;
+            if (e.Error != null)
+            {
+                new Logger(RichTextBox).AddError(e.Error.Message);
+            }
         }
 
         /// <summary>

@@ -27,7 +27,7 @@ namespace DiagnosticTool
                 // 0, and the caller maps 0 to port 80.
                 try
                 {
-                    using (var stream = new FileStream(path, FileMode.Open))
+                    using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     using (var jsonReader = JsonReaderWriterFactory.CreateJsonReader(stream,
                                                                                      new XmlDictionaryReaderQuotas()))
                     {

@@ -140,7 +140,7 @@ namespace DiagnosticTool
             {
                 try
                 {
-                    using (var fileStream = new FileStream(path, FileMode.Open))
+                    using (var fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         using (var reader = JsonReaderWriterFactory.CreateJsonReader(fileStream, new XmlDictionaryReaderQuotas()))
                         {

@@ -31,6 +31,17 @@ namespace DiagnosticTool.Tests
         }
 
         [Fact]
+        public void LoadReadsAFileTheServiceHoldsOpen()
+        {
+            File.WriteAllText(_path, UpgradeJson);
+
+            using (new FileStream(_path, FileMode.Open, FileAccess.Write, FileShare.Read))
+            {
+                Assert.True(new Upgrade(null).Load(_path));
+            }
+        }
+
+        [Fact]
         public void LoadFailsWhenAPropertyIsMissing()
         {
             File.WriteAllText(_path, UpgradeJson.Replace("\"date\"", "\"day\""));
