@@ -80,30 +80,32 @@ namespace DiagnosticTool
             const string uninstallKey = @"SOFTWARE{0}\Microsoft\Windows\CurrentVersion\Uninstall";
             // On a 64-bit OS, 32-bit installs register under Wow6432Node, so that view is read
             // instead.
-            var key = Registry.LocalMachine.OpenSubKey(string.Format(uninstallKey, Settings.Is64Bit ? @"\Wow6432Node" : string.Empty));
-            if (key != null)
+            using (var key = Registry.LocalMachine.OpenSubKey(string.Format(uninstallKey, Settings.Is64Bit ? @"\Wow6432Node" : string.Empty)))
             {
-                foreach (var subkeyName in key.GetSubKeyNames())
+                if (key != null)
                 {
-                    var subKey = key.OpenSubKey(subkeyName);
-                    try
+                    foreach (var subkeyName in key.GetSubKeyNames())
                     {
-                        if (subKey != null && subKey.GetValue("DisplayName") != null && subKey.GetValue("InstallLocation") != null)
+                        var subKey = key.OpenSubKey(subkeyName);
+                        try
                         {
-                            var displayName = subKey.GetValue("DisplayName").ToString();
-                            if (displayName.StartsWith("Instant Travel Expert Gateway Service for "))
+                            if (subKey != null && subKey.GetValue("DisplayName") != null && subKey.GetValue("InstallLocation") != null)
                             {
-                                // Throws if the suffix names no InstallerType member, which aborts
-                                // the whole scan.
-                                installerType = (InstallerType)Enum.Parse(typeof(InstallerType), displayName.Substring("Instant Travel Expert Gateway Service for ".Length), true);
-                                installLocation = subKey.GetValue("InstallLocation").ToString();
-                                break;
+                                var displayName = subKey.GetValue("DisplayName").ToString();
+                                if (displayName.StartsWith("Instant Travel Expert Gateway Service for "))
+                                {
+                                    // Throws if the suffix names no InstallerType member, which aborts
+                                    // the whole scan.
+                                    installerType = (InstallerType)Enum.Parse(typeof(InstallerType), displayName.Substring("Instant Travel Expert Gateway Service for ".Length), true);
+                                    installLocation = subKey.GetValue("InstallLocation").ToString();
+                                    break;
+                                }
                             }
                         }
-                    }
-                    finally
-                    {
-                        if (subKey != null) ((IDisposable)subKey).Dispose();
+                        finally
+                        {
+                            if (subKey != null) ((IDisposable)subKey).Dispose();
+                        }
                     }
                 }
             }

@@ -191,6 +191,7 @@ namespace DiagnosticTool
             {
                 result = false;
                 exceptionMessage = ex.Message;
+                response = ex.Response;
 
                 if (ex.Response != null)
                 {
@@ -200,8 +201,6 @@ namespace DiagnosticTool
             }
             finally
             {
-                // The response from the failure path is not closed here, only the one from the
-                // success path.
                 if (response != null)
                     response.Close();
             }

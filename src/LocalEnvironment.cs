@@ -38,8 +38,7 @@ namespace DiagnosticTool
         {
             var now = DateTime.Now;
             _logger.AddSection("Report Properties");
-            // "hh" is the 12-hour clock with no AM/PM, so 09:00 and 21:00 print the same.
-            _logger.AddInfo("Date/Time: " + now.ToString("yyyy-MM-dd hh:mm:ss"));
+            _logger.AddInfo("Date/Time: " + now.ToString("yyyy-MM-dd HH:mm:ss"));
             _logger.AddSection("Local Environment");
             _logger.AddInfo("Machine Name: " + MachineName);
             _logger.AddInfo("User Name: " + UserName);

@@ -153,14 +153,13 @@ namespace DiagnosticTool
 
         /// <summary>
         /// If no check has run yet, _dateTime is still its default value and the suggested file
-        /// name is built from that. The "hh" format is a 12-hour clock, so morning and evening runs
-        /// at the same clock time suggest the same name.
+        /// name is built from that.
         /// </summary>
         void OnButtonSaveReportClick(object sender, RoutedEventArgs eventArgs)
         {
             var dialog = new SaveFileDialog
             {
-                FileName = "Report_" + _dateTime.ToString("yyyyMMdd_hhmmss") + ".rtf",
+                FileName = "Report_" + _dateTime.ToString("yyyyMMdd_HHmmss") + ".rtf",
                 DefaultExt = "*.rtf",
                 Filter = "Rich Text Documents (*.rtf)|*.rtf|All Files (*.*)|*.*"
             };

@@ -94,19 +94,20 @@ namespace DiagnosticTool
         {
             // On a 64-bit OS the 32-bit installer's entries live under Wow6432Node; on .NET 4.0
             // the default registry view follows the process bitness.
-            var key = Registry.LocalMachine.OpenSubKey(Is64Bit
+            using (var key = Registry.LocalMachine.OpenSubKey(Is64Bit
                 ? @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall"
-                : @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
-            
-            var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                : @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
+            {
+                var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
-            // Order matters: the install location, the file paths and the version all depend on
-            // the InstallerType chosen first.
-            CheckInstallerType(key, programFiles);
-            CheckInstallLocation(key);
-            CheckUpgradeFile();
-            CheckProcessFile();
-            CheckIteVersion(key);
+                // Order matters: the install location, the file paths and the version all depend on
+                // the InstallerType chosen first.
+                CheckInstallerType(key, programFiles);
+                CheckInstallLocation(key);
+                CheckUpgradeFile();
+                CheckProcessFile();
+                CheckIteVersion(key);
+            }
         }
 
         private static void CheckIteVersion(RegistryKey rootKey)
@@ -158,7 +159,7 @@ namespace DiagnosticTool
         private static void CheckInstallerType(RegistryKey rootKey, string programFiles)
         {
             // Worldspan is checked after Sabre, so it wins when both are installed. The
-            // default-folder check runs whenever Worldspan is absent, even if Sabre was found.
+            // default-folder check runs only when neither is in the registry.
             if (GetValueByName(rootKey, SabreName, "InstallLocation") != null)
             {
                 InstallerType = InstallerType.Sabre;
@@ -167,7 +168,7 @@ namespace DiagnosticTool
             {
                 InstallerType = InstallerType.Worldspan;
             }
-            else
+            else if (GetValueByName(rootKey, SabreName, "InstallLocation") == null)
             {
                 CheckDefaultFolder(programFiles);
             }

@@ -13,7 +13,7 @@ namespace DiagnosticTool
         {
             var saveFileDialog = new SaveFileDialog
                                      {
-                                         FileName = "ITE_Compressed_Logs_" + DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".zip",
+                                         FileName = "ITE_Compressed_Logs_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".zip",
                                          DefaultExt = "*.zip",
                                          Filter = "Zip archives (*.zip)|*.zip|All Files (*.*)|*.*"
                                      };
@@ -21,7 +21,7 @@ namespace DiagnosticTool
             // A null dialog result is treated as a confirmation; only an explicit false aborts.
             if (result == false) return;
 
-            CompressIteLogs(Settings.LogsLocation, saveFileDialog.FileName);
+            if (!CompressIteLogs(Settings.LogsLocation, saveFileDialog.FileName)) return;
 
             var dialog = new Notification { Message = "Please send compressed logs to " };
             if (dialog.ShowDialog() == true)
@@ -30,21 +30,20 @@ namespace DiagnosticTool
             }
         }
 
-        private static void CompressIteLogs(string directory, string outputFile)
+        private static bool CompressIteLogs(string directory, string outputFile)
         {
             if (!Directory.Exists(directory))
             {
                 MessageBox.Show("Directory not found");
-                return;
+                return false;
             }
 
             using (var zip = new ZipFile())
             {
-                // When the folder is missing, the notification still appears afterwards even
-                // though no archive was written.
                 zip.AddDirectory(directory);
                 zip.Save(outputFile);
             }
+            return true;
         }
         
         public static void RunLauncher(InstallerType installerType)
