@@ -160,7 +160,8 @@ namespace DiagnosticTool
         {
             // Worldspan is checked after Sabre, so it wins when both are installed. The
             // default-folder check runs only when neither is in the registry.
-            if (GetValueByName(rootKey, SabreName, "InstallLocation") != null)
+            var sabreFound = GetValueByName(rootKey, SabreName, "InstallLocation") != null;
+            if (sabreFound)
             {
                 InstallerType = InstallerType.Sabre;
             }
@@ -168,7 +169,7 @@ namespace DiagnosticTool
             {
                 InstallerType = InstallerType.Worldspan;
             }
-            else if (GetValueByName(rootKey, SabreName, "InstallLocation") == null)
+            else if (!sabreFound)
             {
                 CheckDefaultFolder(programFiles);
             }
