@@ -104,7 +104,7 @@ namespace DiagnosticTool
                         }
                         finally
                         {
-                            if (subKey != null) ((IDisposable)subKey).Dispose();
+                            if (subKey != null) subKey.Dispose();
                         }
                     }
                 }

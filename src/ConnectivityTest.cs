@@ -245,11 +245,11 @@ namespace DiagnosticTool
             var stringBuilder = new StringBuilder();
             stringBuilder.AppendLine();
             stringBuilder.AppendLine("HTTP Response Headers:");
-            foreach (object header in webHeaders)
+            foreach (string header in webHeaders)
             {
                 // Enumerating a WebHeaderCollection yields header names as strings; the indexer
                 // then returns the value for each name.
-                stringBuilder.AppendLine("    " + header + ": " + webHeaders[(string)header]);
+                stringBuilder.AppendLine("    " + header + ": " + webHeaders[header]);
             }
 
             return stringBuilder;
