@@ -55,8 +55,7 @@ namespace DiagnosticTool
             if (Settings.UpgradeFileLocation != null && System.IO.File.Exists(Settings.UpgradeFileLocation))
             {
                 var upgrade = new Upgrade(null);
-                var result = upgrade.Load(Settings.UpgradeFileLocation);
-                if (result)
+                if (upgrade.Load(Settings.UpgradeFileLocation))
                 {
                     return FormatVersionString(upgrade.Version);
                 }

@@ -57,8 +57,7 @@ namespace DiagnosticTool
         /// </summary>
         void backgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            var worker = sender as BackgroundWorker;
-            GenerateReport(worker, e);
+            GenerateReport(sender as BackgroundWorker, e);
         }
 
         /// <summary>
@@ -144,10 +143,7 @@ namespace DiagnosticTool
             {
                 // Replacing the whole range with a line break leaves a single empty paragraph, so
                 // the document is never left without a block.
-                var textRange = new TextRange(RichTextBox.Document.ContentStart, RichTextBox.Document.ContentEnd)
-                {
-                    Text = "\r\n"
-                };
+                new TextRange(RichTextBox.Document.ContentStart, RichTextBox.Document.ContentEnd).Text = "\r\n";
             }));
         }
 
@@ -164,11 +160,9 @@ namespace DiagnosticTool
                 Filter = "Rich Text Documents (*.rtf)|*.rtf|All Files (*.*)|*.*"
             };
 
-            bool? result = dialog.ShowDialog();
-
             // A cancelled or closed dialog returns false or null, and both end the method without
             // saving.
-            if (!result.GetValueOrDefault() || !result.HasValue) return;
+            if (dialog.ShowDialog() != true) return;
             // Save document
             var textRange = new TextRange(RichTextBox.Document.ContentStart, RichTextBox.Document.ContentEnd);
             using (FileStream fileStream = File.Create(dialog.FileName))
@@ -177,13 +171,9 @@ namespace DiagnosticTool
                 }
 
                 var notification = new Notification { Owner = this, Message = "Please attach and send report to" };
-                bool? balloonResult = notification.ShowDialog();
-
                 // The mail client is opened only when the notification is confirmed.
-                if (!balloonResult.GetValueOrDefault() || !balloonResult.HasValue) return;
-                var subject = "Instant Travel Expert Diagnostic Report";
-
-                Utility.ShowMailClient(subject);
+                if (notification.ShowDialog() != true) return;
+                Utility.ShowMailClient("Instant Travel Expert Diagnostic Report");
         }
 
         protected void OnPropertyChanged(string propertyName)

@@ -81,8 +81,7 @@ namespace DiagnosticTool
             _logger.AddSection(String.Format(@"Performing ITE upgrade for {0}",Settings.InstallerType));
             Utility.KillJava();
             BackupUpgradeFile(Settings.UpgradeFileLocation);
-            var result = Save(Settings.UpgradeFileLocation, NewTimeStamp);
-            if(!result)
+            if (!Save(Settings.UpgradeFileLocation, NewTimeStamp))
             {
                 _logger.AddError(String.Format(@"Failed to force upgrade for {0}",Settings.InstallerType));
             }
