@@ -24,7 +24,7 @@ namespace DiagnosticTool
         private readonly Logger _logger;
 
         #endregion
-        #region c-ton
+        #region c-tor
 
         public ConnectivityTest(Logger logger)
         {

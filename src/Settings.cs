@@ -191,18 +191,18 @@ namespace DiagnosticTool
         /// Returns the named value from the first Uninstall subkey whose DisplayName matches
         /// exactly, or null when no subkey matches.
         /// </summary>
-        public static string GetValueByName(RegistryKey root, string name, string value)
+        public static string GetValueByName(RegistryKey root, string name, string valueName)
         {
-            foreach (var key in root.GetSubKeyNames())
+            foreach (var subKeyName in root.GetSubKeyNames())
             {
-                using (var subKey = root.OpenSubKey(key))
+                using (var subKey = root.OpenSubKey(subKeyName))
                 {
                     if (subKey != null)
                         if (subKey.GetValue("DisplayName") != null && 
-                            subKey.GetValue(value) != null && 
+                            subKey.GetValue(valueName) != null && 
                             subKey.GetValue("DisplayName").Equals(name))
                         {
-                            return subKey.GetValue(value).ToString();
+                            return subKey.GetValue(valueName).ToString();
                         }
                 }
             }

@@ -26,7 +26,7 @@ namespace DiagnosticTool
         /// Returns the symmetric difference of the two lists. Given the whole list and its filtered
         /// form, this is the set of entries the filter dropped.
         /// </summary>
-        private static InstalledItem[] GetCommonItems(IEnumerable<InstalledItem> currentItems, IEnumerable<InstalledItem> actualItems)
+        private static InstalledItem[] GetSymmetricDifference(IEnumerable<InstalledItem> currentItems, IEnumerable<InstalledItem> actualItems)
 	    {
             return actualItems.Except(currentItems, new InstalledItemComparer()).Union(currentItems.Except(actualItems, new InstalledItemComparer())).ToArray();
 	    }
@@ -55,9 +55,9 @@ namespace DiagnosticTool
         {
             // Relies on the EntryAction names matching the InstallerType names; Enum.Parse throws
             // if they do not.
-            var installerType = (EntryAction)Enum.Parse(typeof(EntryAction), Settings.InstallerType.ToString());
+            var entryAction = (EntryAction)Enum.Parse(typeof(EntryAction), Settings.InstallerType.ToString());
             return installedItems.Where(item =>
-                item.Action == installerType || (item.Action == EntryAction.All && !item.Path.EndsWith(".log"))).ToArray();
+                item.Action == entryAction || (item.Action == EntryAction.All && !item.Path.EndsWith(".log"))).ToArray();
         }
 
         private static InstalledItem[] Concat(InstalledItem[] installedItems, InstalledItem[] newItems)
@@ -113,9 +113,9 @@ namespace DiagnosticTool
             return combined;
         }
 
-        private static void WriteNewFiles(IEnumerable<InstalledItem> newFiles)
+        private static void WriteConfiguration(IEnumerable<InstalledItem> items)
         {
-            if (newFiles == null) return;
+            if (items == null) return;
 
             // Writes to the working directory and truncates any existing file.
             using (var stream = new FileStream(Settings.ConfigurationFile, FileMode.Create))
@@ -124,9 +124,9 @@ namespace DiagnosticTool
                 var xElement = new XElement("root", new XAttribute("type", "object"));
 
                 var installedFiles = new XElement("InstalledFiles", new XAttribute("type", "array"));
-                foreach (var newFile in newFiles)
+                foreach (var item in items)
                 {
-                    Configuration.AddInstalledFile(installedFiles, newFile);
+                    Configuration.AddInstalledFile(installedFiles, item);
                 }
                 xElement.Add(installedFiles);
 
@@ -205,15 +205,15 @@ namespace DiagnosticTool
 
             RefreshChecksum(configuration.UnfilteredInstalledItems, filteredActualItems, configuration.InstallerType);
             
-            var ignored = GetCommonItems(configuration.UnfilteredInstalledItems,
-                                         FilterItems(configuration.UnfilteredInstalledItems));
+            var ignored = GetSymmetricDifference(configuration.UnfilteredInstalledItems,
+                                                 FilterItems(configuration.UnfilteredInstalledItems));
             // New items matching an entry the filter dropped are marked Ignore, which then drops
             // them from filteredAppendedItems.
             FillIgnoredEntries(appendedItems, ignored);
             
             var filteredAppendedItems = FilterItems(appendedItems);
             var installedItems = Concat(configuration.UnfilteredInstalledItems, filteredAppendedItems);
-            WriteNewFiles(installedItems);
+            WriteConfiguration(installedItems);
         }
     }
 }
