@@ -145,10 +145,10 @@ namespace DiagnosticTool
             {
                 using (var reader = JsonReaderWriterFactory.CreateJsonReader(fileStream, new XmlDictionaryReaderQuotas()))
                 {
-                    var installedFilesElement = XElement.Load(reader);
+                    var root = XElement.Load(reader);
                     // The JSON reader maps the document to a "root" element and array entries to
                     // "item" elements, so this selects every entry of the InstalledFiles array.
-                    InstalledItems = installedFilesElement.XPathSelectElements("//InstalledFiles/item").Select(i=>new InstalledItem
+                    InstalledItems = root.XPathSelectElements("//InstalledFiles/item").Select(i=>new InstalledItem
                         {
                             Path = GetElementValue(i.XPathSelectElement("Path"), null),
                             Type = (EntryType)Enum.Parse(typeof(EntryType), GetElementValue(i.XPathSelectElement("Type"), null), true),

@@ -121,16 +121,16 @@ namespace DiagnosticTool
             using (var stream = new FileStream(Settings.ConfigurationFile, FileMode.Create))
             using (var jsonWriter = JsonReaderWriterFactory.CreateJsonWriter(stream, System.Text.Encoding.UTF8))
             {
-                var xElement = new XElement("root", new XAttribute("type", "object"));
+                var root = new XElement("root", new XAttribute("type", "object"));
 
                 var installedFiles = new XElement("InstalledFiles", new XAttribute("type", "array"));
                 foreach (var item in items)
                 {
                     Configuration.AddInstalledFile(installedFiles, item);
                 }
-                xElement.Add(installedFiles);
+                root.Add(installedFiles);
 
-                xElement.WriteTo(jsonWriter);
+                root.WriteTo(jsonWriter);
             }
         }
 
